@@ -1,0 +1,7 @@
+namespace Knock.Windows.Platform.Activation;
+
+public enum ActivationTrust
+{
+    DevelopmentCustomScheme,
+    VerifiedHttpsHost
+}

@@ -1,0 +1,8 @@
+namespace Knock.Windows.Platform.Notifications;
+
+public enum InvitationNotificationAction
+{
+    Open,
+    Accept,
+    Decline
+}

@@ -1,0 +1,10 @@
+namespace Knock.Windows.Platform.Persistence;
+
+public interface ICredentialStore
+{
+    ValueTask<string?> ReadAsync(CancellationToken cancellationToken = default);
+
+    ValueTask WriteAsync(string credential, CancellationToken cancellationToken = default);
+
+    ValueTask ClearAsync(CancellationToken cancellationToken = default);
+}

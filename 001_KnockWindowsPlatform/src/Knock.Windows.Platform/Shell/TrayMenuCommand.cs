@@ -1,0 +1,10 @@
+namespace Knock.Windows.Platform.Shell;
+
+public enum TrayMenuCommand
+{
+    Open,
+    Settings,
+    CopyUsername,
+    Preview,
+    Exit
+}

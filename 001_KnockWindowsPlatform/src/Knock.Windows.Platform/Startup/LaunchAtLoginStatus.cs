@@ -1,0 +1,10 @@
+namespace Knock.Windows.Platform.Startup;
+
+public enum LaunchAtLoginStatus
+{
+    Disabled,
+    Enabled,
+    DisabledByUser,
+    DisabledByPolicy,
+    Unavailable
+}

@@ -1,0 +1,7 @@
+namespace Knock.Windows.Contracts;
+
+public enum InvitationDecision
+{
+    Join,
+    Decline,
+}

@@ -1,0 +1,5 @@
+namespace Knock.Windows.Contracts;
+
+public sealed record InvitationDecisionInput(
+    InvitationDecision Decision,
+    string? Note = null);

@@ -1,0 +1,13 @@
+namespace Knock.Windows.Contracts;
+
+public sealed record InvitationTask(
+    string ThreadId,
+    string Name);
+
+public sealed record InvitationDecisionResult(
+    InvitationDecision Decision,
+    RoomEvent? Event = null,
+    InvitationTask? Task = null,
+    string? TaskError = null,
+    bool? ContinuingInBackground = null,
+    bool? Stale = null);

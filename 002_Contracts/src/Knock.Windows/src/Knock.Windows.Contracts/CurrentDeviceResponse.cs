@@ -1,0 +1,6 @@
+namespace Knock.Windows.Contracts;
+
+public sealed record CurrentDeviceResponse(
+    KnockUser User,
+    KnockDevice Device,
+    string ProtocolVersion);

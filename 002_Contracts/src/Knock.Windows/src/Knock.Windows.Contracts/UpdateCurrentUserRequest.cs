@@ -1,0 +1,4 @@
+namespace Knock.Windows.Contracts;
+
+public sealed record UpdateCurrentUserRequest(
+    string Username);

@@ -1,0 +1,3 @@
+namespace Knock.Windows.Contracts;
+
+public sealed record RoomsResponse(IReadOnlyList<Room> Rooms);

@@ -1,0 +1,5 @@
+namespace Knock.Windows.Contracts;
+
+public sealed record UpdateCurrentUserResponse(
+    KnockUser User,
+    string ProtocolVersion);

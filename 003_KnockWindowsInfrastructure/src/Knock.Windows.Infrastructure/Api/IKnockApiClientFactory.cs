@@ -1,0 +1,6 @@
+namespace Knock.Windows.Infrastructure.Api;
+
+public interface IKnockApiClientFactory
+{
+    IKnockApiClient Create(Uri baseUri, string accessToken, string? deviceId = null);
+}

@@ -1,0 +1,3 @@
+namespace Knock.Windows.Core;
+
+public sealed record UpdateUsernameCommand(string Username) : IGatewayCommand;

@@ -1,0 +1,3 @@
+namespace Knock.Windows.Core;
+
+public sealed record UploadAvatarCommand(ReadOnlyMemory<byte> Content, string ContentType) : IGatewayCommand;
