@@ -8,6 +8,6 @@ public sealed record InvitationDecisionResult(
     InvitationDecision Decision,
     RoomEvent? Event = null,
     InvitationTask? Task = null,
-    string? TaskError = null,
-    bool? ContinuingInBackground = null,
-    bool? Stale = null);
+    string? LaunchError = null,
+    bool? LaunchReplayable = null,
+    bool? InvitationClosed = null);

@@ -30,6 +30,30 @@ public static class CodexPipeFrameCodec
         return CodexIpcFrameCodec.Encode(payload, MaximumPayloadBytes);
     }
 
+    public static JsonDocument DecodePayload(ReadOnlySpan<byte> payload)
+    {
+        JsonDocument document;
+        try
+        {
+            document = JsonDocument.Parse(StrictUtf8.GetString(payload));
+        }
+        catch (Exception exception) when (exception is DecoderFallbackException or JsonException)
+        {
+            throw new CodexPipeFrameException("The Codex IPC payload is not valid UTF-8 JSON.", exception);
+        }
+
+        try
+        {
+            ValidateMessage(document.RootElement);
+            return document;
+        }
+        catch
+        {
+            document.Dispose();
+            throw;
+        }
+    }
+
     private static void ValidateMessage(JsonElement message)
     {
         if (message.ValueKind != JsonValueKind.Object

@@ -2,6 +2,6 @@ namespace Knock.Windows.Contracts;
 
 public enum InvitationDecision
 {
-    Join,
+    Accept,
     Decline,
 }

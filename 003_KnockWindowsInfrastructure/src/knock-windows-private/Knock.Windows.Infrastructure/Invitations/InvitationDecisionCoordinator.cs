@@ -60,7 +60,7 @@ public sealed class InvitationDecisionCoordinator
         if (ReferenceEquals(owner, candidate))
         {
             _ = operation.ContinueWith(
-                static (_, state) =>
+                static (task, state) =>
                 {
                     var removal = (InFlightRemoval)state!;
                     _ = removal.Owner._inFlight.TryRemove(new KeyValuePair<string, InFlightDecision>(

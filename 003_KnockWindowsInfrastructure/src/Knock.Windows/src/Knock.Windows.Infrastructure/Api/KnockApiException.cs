@@ -35,5 +35,19 @@ public class KnockApiException : Exception
 
 public sealed partial class KnockApiTimeoutException : KnockApiException
 {
+    public KnockApiTimeoutException(TimeSpan timeout, Exception? innerException = null)
+        : base("The Knock API request timed out.", "request_timeout", innerException: innerException)
+    {
+        Timeout = timeout;
+    }
+
     public TimeSpan Timeout { get; }
+}
+
+public sealed class KnockApiProtocolException : KnockApiException
+{
+    public KnockApiProtocolException(string message, string? responseBody = null, Exception? innerException = null)
+        : base(message, "protocol_error", responseBody: responseBody, innerException: innerException)
+    {
+    }
 }

@@ -1,0 +1,3 @@
+namespace Knock.Windows.Core;
+
+public interface IGatewayCommand;

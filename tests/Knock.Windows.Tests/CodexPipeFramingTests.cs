@@ -1,0 +1,46 @@
+using System.Text;
+using System.Text.Json;
+using Knock.Windows.Platform.Codex;
+
+namespace Knock.Windows.Tests;
+
+public sealed class CodexPipeFramingTests
+{
+    private static byte[] Frame(string json)
+    {
+        using var document = JsonDocument.Parse(json);
+        return CodexPipeFrameCodec.Encode(document.RootElement);
+    }
+
+    [Fact]
+    public void FramesSplitAnywhereAreReassembled()
+    {
+        var bytes = Frame("""{"type":"request","method":"initialize"}""").Concat(Frame("""{"type":"broadcast"}""")).ToArray();
+        for (var split = 1; split < bytes.Length; split++)
+        {
+            var decoder = new CodexPipeFrameDecoder();
+            var messages = decoder.Append(bytes.AsSpan(0, split)).Concat(decoder.Append(bytes.AsSpan(split))).ToList();
+            Assert.Equal(["request", "broadcast"], messages.Select(message => message.RootElement.GetProperty("type").GetString()));
+        }
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 0, 0, 0, 0 })]
+    [InlineData(new byte[] { 2, 0, 0, 0, 0xC3, 0x28 })]
+    [InlineData(new byte[] { 2, 0, 0, 0, (byte)'[', (byte)']' })]
+    [InlineData(new byte[] { 11, 0, 0, 0, (byte)'{', (byte)'"', (byte)'t', (byte)'y', (byte)'p', (byte)'e', (byte)'"', (byte)':', (byte)'1', (byte)'}', (byte)' ' })]
+    public void BadFramesFailAndResetTheDecoder(byte[] frame)
+    {
+        var decoder = new CodexPipeFrameDecoder();
+        Assert.Throws<CodexPipeFrameException>(() => decoder.Append(frame));
+        Assert.Single(decoder.Append(Frame("""{"type":"ok"}""")));
+    }
+
+    [Fact]
+    public void EncodeRefusesMessagesWithoutType()
+    {
+        using var document = JsonDocument.Parse("""{"method":"x"}""");
+        Assert.Throws<CodexPipeFrameException>(() => CodexPipeFrameCodec.Encode(document.RootElement));
+        Assert.Equal(Encoding.UTF8.GetBytes("""{"type":"x"}""").Length, BitConverter.ToInt32(Frame("""{"type":"x"}"""), 0));
+    }
+}
