@@ -40,3 +40,12 @@ internal static class Samples
     public static IncomingInvitation Invitation(string eventId = "invite-1") =>
         new("room-1", eventId, "Review the release plan", "Review the plan", new InvitationInviter("Ada"));
 }
+
+internal static class AsyncEnumerableExtensions
+{
+    public static async Task<T> FirstAsync<T>(this IAsyncEnumerable<T> source)
+    {
+        await foreach (var item in source) return item;
+        throw new InvalidOperationException("The sequence is empty.");
+    }
+}
