@@ -449,3 +449,18 @@ internal sealed class BoundedCharacterTail
 
 internal sealed record VisibleTurnRequest(string ThreadId, string WorkingDirectory, string Prompt, string RoomId, string DeliveryId);
 internal sealed record VisibleTurnResponse(string TurnId, bool Steered);
+internal sealed record CodexAccountProbe(bool Connected, bool RequiresOpenAiAuthentication, string? AccountType, string? Email, string Detail);
+internal sealed record CodexLoginStart(Uri AuthenticationUri, string LoginId);
+
+internal sealed class CodexAppServerException : Exception
+{
+    public CodexAppServerException(string message)
+        : base(message)
+    {
+    }
+
+    public CodexAppServerException(string message, Exception innerException)
+        : base(message, innerException)
+    {
+    }
+}

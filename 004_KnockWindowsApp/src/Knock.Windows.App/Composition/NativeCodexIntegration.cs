@@ -123,7 +123,7 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
             return new BridgeStatus(
                 Available: true,
                 Connected: false,
-                RequiresLogin: true,
+                RequiresAuthentication: true,
                 Account: null,
                 Detail: "Finish ChatGPT sign-in in the browser, then retry.");
         }
@@ -179,10 +179,10 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
                 _connection = null;
             }
             return new McpRuntimeState(
-                Ready: false,
-                Connected: false,
-                LastError: $"The authenticated local MCP gateway could not start: {ex.Message}",
-                ActionRequired: "The Knock plugin was not installed because its local gateway is unavailable.");
+                McpReady: false,
+                PluginReady: false,
+                McpError: $"The authenticated local MCP gateway could not start: {ex.Message}",
+                PluginError: "The Knock plugin was not installed because its local gateway is unavailable.");
         }
 
         try
@@ -198,10 +198,10 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new McpRuntimeState(
-                Ready: true,
-                Connected: false,
-                LastError: null,
-                ActionRequired: $"The Knock Codex plugin could not be enabled: {ex.Message}");
+                McpReady: true,
+                PluginReady: false,
+                McpError: null,
+                PluginError: $"The Knock Codex plugin could not be enabled: {ex.Message}");
         }
     }
 
@@ -263,8 +263,8 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
 
                     startedThreadId = await appServer
                         .StartThreadAsync(
-                            cwd: newWorkspace.WorkingDirectory,
-                            title: request.Name,
+                            workingDirectory: newWorkspace.WorkingDirectory,
+                            name: request.Name,
                             cancellationToken: cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -343,7 +343,7 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
                         WorkingDirectory: newWorkspace.WorkingDirectory,
                         Prompt: prompt,
                         RoomId: request.Invitation.RoomId,
-                        SourceEventId: request.StableDeliveryId),
+                        DeliveryId: request.StableDeliveryId),
                     cancellationToken)
                 .ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(startedTurn.TurnId))
@@ -494,7 +494,7 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
             return new BridgeStatus(
                 Available: true,
                 Connected: false,
-                RequiresLogin: true,
+                RequiresAuthentication: true,
                 Account: null,
                 Detail: $"Codex was found at {executable}, but its account bridge is unavailable: {ex.Message}");
         }
@@ -596,7 +596,7 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
                             WorkingDirectory: workingDirectory,
                             Prompt: ContinuationPrompt(mapping, roomEvent),
                             RoomId: mapping.RoomId,
-                            SourceEventId: roomEvent.Id),
+                            DeliveryId: roomEvent.Id),
                         cancellationToken)
                     .ConfigureAwait(false);
                 mapping = mapping with
@@ -684,8 +684,8 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
                 detail.Events.Select(static roomEvent => roomEvent.RoomSequence).DefaultIfEmpty(0).Max()),
             LastGlobalCursor: cursor,
             Status: "idle",
-            ResultSummary: null,
-            Archived: false,
+            WaitReason: null,
+            ElicitationPaused: false,
             UpdatedAt: Timestamp(),
             Name: request.Name,
             FrozenInitialPrompt: frozenPrompt);
@@ -976,7 +976,7 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
         return new BridgeStatus(
             Available: true,
             Connected: probe.Connected,
-            RequiresLogin: probe.RequiresOpenAiAuthentication || !probe.Connected,
+            RequiresAuthentication: probe.RequiresOpenAiAuthentication || !probe.Connected,
             Account: account,
             Detail: probe.Connected
                 ? $"ChatGPT is connected through Codex at {executable}."
@@ -1071,7 +1071,7 @@ internal sealed class NativeCodexIntegration : ICodexRuntime, IInvitationTaskLau
         return string.IsNullOrWhiteSpace(slug) ? "knock-chat" : slug;
     }
 
-    private static string ResolveCodexHome()
+    internal static string ResolveCodexHome()
     {
         string? configured = Environment.GetEnvironmentVariable("CODEX_HOME");
         if (!string.IsNullOrWhiteSpace(configured))

@@ -164,7 +164,7 @@ public sealed class DesignTimeWindowsAppRuntime : IWindowsAppRuntime
         PluginInstalled: true,
         LoopbackGatewayReady: true,
         KnockCloudReachable: true,
-        AuthenticationValid: true,
+        LaunchAtLogin: false,
         AppVersion: "1.0.0-preview",
         GatewayVersion: "desktop-boundaries.v1",
         AttentionMessage: null,

@@ -289,7 +289,7 @@ public partial class App : Application
         {
             switch (e.Command)
             {
-                case TrayMenuCommand.Show:
+                case TrayMenuCommand.Open:
                     OpenPrimarySurface();
                     break;
                 case TrayMenuCommand.Settings:
@@ -298,13 +298,13 @@ public partial class App : Application
                 case TrayMenuCommand.CopyUsername:
                     CopyUsernameToClipboard();
                     break;
-                case TrayMenuCommand.Debug:
+                case TrayMenuCommand.Preview:
                     if (Runtime is DesignTimeWindowsAppRuntime design && Runtime.CurrentInvitation is null)
                     {
                         design.ReplayPreviewInvitation();
                     }
                     break;
-                case TrayMenuCommand.Quit:
+                case TrayMenuCommand.Exit:
                     _ = ShutdownAsync();
                     break;
             }

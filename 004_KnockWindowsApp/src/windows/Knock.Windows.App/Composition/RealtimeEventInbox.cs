@@ -430,3 +430,11 @@ internal sealed class RealtimeEventInbox
         VisibleOwned
     }
 }
+
+internal sealed record RealtimeEventClaim(Guid? Id, IReadOnlyList<RoomEvent> Events)
+{
+    public static RealtimeEventClaim Empty { get; } = new(null, []);
+}
+
+internal sealed class RealtimeClaimReleasedException()
+    : Exception("A local MCP waiter released these events before they were delivered.");

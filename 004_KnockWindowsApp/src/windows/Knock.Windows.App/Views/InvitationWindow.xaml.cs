@@ -111,7 +111,7 @@ public sealed partial class InvitationWindow : Window
                 ViewModel.ShowUnavailable("The request expired before it received a response.");
                 break;
             case "success":
-                ViewModel.ShowSuccessForDesign(replyToSender: true);
+                ViewModel.ShowSuccessForDesign(accepted: true);
                 break;
             case "running":
                 ViewModel.ShowRunningForDesign();

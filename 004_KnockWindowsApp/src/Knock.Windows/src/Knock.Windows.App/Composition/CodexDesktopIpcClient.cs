@@ -53,7 +53,7 @@ internal sealed partial class CodexDesktopIpcClient : IAsyncDisposable
                 owner,
                 cancellationToken)
             .ConfigureAwait(false);
-        return new(FindTurnId(result), StartedFromRequeue: false);
+        return new(FindTurnId(result), Steered: false);
     }
 
     public async Task<VisibleTurnResponse> ContinueTurnAsync(
@@ -96,7 +96,7 @@ internal sealed partial class CodexDesktopIpcClient : IAsyncDisposable
                     owner,
                     cancellationToken)
                 .ConfigureAwait(false);
-            return new(FindTurnId(result), StartedFromRequeue: true);
+            return new(FindTurnId(result), Steered: true);
         }
         catch (CodexDesktopIpcException exception) when (IsInactiveTurnError(exception.Message))
         {

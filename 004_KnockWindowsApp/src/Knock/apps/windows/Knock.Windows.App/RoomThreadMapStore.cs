@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Knock.Windows.Infrastructure.Ipc;
-using Knock.Windows.Infrastructure.Storage;
 
 namespace Knock.Windows.App.Composition;
 

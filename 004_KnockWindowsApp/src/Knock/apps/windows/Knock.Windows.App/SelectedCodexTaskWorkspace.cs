@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Knock.Windows.Infrastructure.Storage;
 
 namespace Knock.Windows.App.Composition;
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Knock.Windows.Contracts;
 using Knock.Windows.Infrastructure.Api;
 using Knock.Windows.Infrastructure.Invitations;
-using Knock.Windows.Infrastructure.Profile;
 using Knock.Windows.Infrastructure.Runtime;
 using Knock.Windows.Platform.Persistence;
 using Knock.Windows.Platform.Security;
@@ -108,6 +107,32 @@ internal sealed class PersistentAcceptedTaskOutbox : IAcceptedTaskOutbox, IDispo
             cancellationToken);
 }
 
+internal sealed class SettingsStoreRuntimeAdapter(string path) : IGatewaySettingsStore, IDisposable {
+    readonly AtomicJsonFileStore<PersistedGatewayState> _store = new(path, ContractJson.Options);
+
+    public async ValueTask<PersistedGatewayState> LoadAsync(CancellationToken cancellationToken = default) =>
+        (await _store.LoadAsync(cancellationToken).ConfigureAwait(false))!;
+
+    public ValueTask SaveAsync(PersistedGatewayState state, CancellationToken cancellationToken = default) =>
+        _store.SaveAsync(state, cancellationToken);
+
+    public ValueTask ClearAsync(CancellationToken cancellationToken = default) {
+        cancellationToken.ThrowIfCancellationRequested();
+        File.Delete(path);
+        return ValueTask.CompletedTask;
+    }
+
+    public void Dispose() => _store.Dispose();
+}
+
+internal sealed class CredentialStoreRuntimeAdapter(ICredentialStore inner) : IGatewayCredentialStore {
+    public ValueTask<string?> ReadAsync(CancellationToken cancellationToken = default) => inner.ReadAsync(cancellationToken);
+
+    public ValueTask WriteAsync(string credential, CancellationToken cancellationToken = default) => inner.WriteAsync(credential, cancellationToken);
+
+    public ValueTask ClearAsync(CancellationToken cancellationToken = default) => inner.ClearAsync(cancellationToken);
+}
+
 internal sealed class LaunchAtLoginRuntimeAdapter(ILaunchAtLoginService inner) : ILaunchAtLoginRuntime {
     public async ValueTask<bool> GetEnabledAsync(CancellationToken cancellationToken = default) =>
         await inner.GetStatusAsync(cancellationToken).ConfigureAwait(false) == LaunchAtLoginStatus.Enabled;
@@ -139,3 +164,5 @@ internal sealed class ProfileImageRuntimeAdapter : IProfileImageRuntime {
 }
 
 internal sealed record LegacyElectronCredential(string AccessToken, string UserId, string DeviceId);
+
+internal sealed record AcceptedTaskOutboxDocument(IReadOnlyList<AcceptedTaskOutboxItem> Items);
