@@ -82,15 +82,22 @@ public sealed class PollingEventPumpTests
     [Fact]
     public async Task FailuresBackOffUpToTheMaximumAndReportOffline()
     {
-        var handler = new RecordingHandler((_, _) => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
-        await using (var pump = Pump(handler, options: new PollingEventPumpOptions(MinimumErrorDelay: TimeSpan.FromMilliseconds(10), MaximumErrorDelay: TimeSpan.FromMilliseconds(40))))
+        var times = new List<DateTime>();
+        var handler = new RecordingHandler((_, _) =>
+        {
+            lock (times) times.Add(DateTime.UtcNow);
+            return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+        });
+        await using (var pump = Pump(handler, options: new PollingEventPumpOptions(MinimumErrorDelay: TimeSpan.FromMilliseconds(5), MaximumErrorDelay: TimeSpan.FromMilliseconds(10))))
         {
             pump.Start();
-            await Task.Delay(800);
+            await Task.Delay(1500);
         }
 
-        // Without a ceiling the delays 10, 20, 40, 80, 160, 320 ms allow about six polls; without backoff, eighty.
-        Assert.InRange(handler.Requests.Count, 9, 40);
+        // Without a ceiling the delays 5, 10, 20, 40 ... ms allow about nine polls in 1.5 s.
+        Assert.True(times.Count >= 20, $"{times.Count} polls");
+        Assert.True(times[1] - times[0] >= TimeSpan.FromMilliseconds(4));
+        Assert.True((times[^1] - times[0]) / (times.Count - 1) >= TimeSpan.FromMilliseconds(8));
         Assert.All(_reports, report => Assert.Equal((ConnectionMode.Offline, false, 0L), (report.Mode, report.Connected, report.Cursor)));
         Assert.NotNull(_reports[0].Error);
     }
