@@ -40,7 +40,7 @@ public sealed class KnockCloudState
                 throw new CloudException(403, "invalid_invite", "The invite code does not match this identifier.");
             }
 
-            var user = UserForIdentifierLocked(identifier);
+            var user = _users.Values.First(u => string.Equals(u.Identifier, identifier, StringComparison.OrdinalIgnoreCase));
             var device = new KnockDevice(NewId("dev"), user.Id, request.DeviceName, request.Platform, request.Version, Now, Now);
             var token = NewId("tok");
             _devices[device.Id] = device;
@@ -92,7 +92,7 @@ public sealed class KnockCloudState
             if (content is null)
             {
                 _avatars.Remove(userId);
-                return _users[userId] = _users[userId] with { AvatarUrl = DefaultAvatar(userId) };
+                return _users[userId] = _users[userId] with { AvatarUrl = DefaultAvatar(baseUri, userId) };
             }
 
             _avatars[userId] = (contentType!, content);
@@ -200,8 +200,8 @@ public sealed class KnockCloudState
     {
         lock (_gate)
         {
-            var host = UserForIdentifierLocked(request.InviterIdentifier ?? "host@knock.test", request.InviterName);
-            var guest = UserForIdentifierLocked(request.Identifier);
+            var host = UserForIdentifierLocked(baseUri, request.InviterIdentifier ?? "host@knock.test", request.InviterName);
+            var guest = UserForIdentifierLocked(baseUri, request.Identifier);
             var roomId = NewId("room");
             var created = Now;
             var expiresAt = created + TimeSpan.FromSeconds(request.ExpiresInSeconds ?? 3600);
@@ -282,21 +282,21 @@ public sealed class KnockCloudState
             ? room
             : throw new CloudException(404, "room_not_found", "The collaboration room does not exist.");
 
-    private KnockUser UserForIdentifierLocked(string identifier, string? displayName = null)
+    private KnockUser UserForIdentifierLocked(Uri baseUri, string identifier, string? displayName = null)
     {
         var user = _users.Values.FirstOrDefault(u => string.Equals(u.Identifier, identifier, StringComparison.OrdinalIgnoreCase));
         if (user is null)
         {
             var id = NewId("usr");
             var name = displayName ?? identifier.Split('@')[0];
-            user = new KnockUser(id, name, name.ToLowerInvariant().Replace(' ', '_'), identifier, DefaultAvatar(id), Now);
+            user = new KnockUser(id, name, name.ToLowerInvariant().Replace(' ', '_'), identifier, DefaultAvatar(baseUri, id), Now);
             _users[id] = user;
         }
 
         return user;
     }
 
-    private static Uri DefaultAvatar(string userId) => new($"https://avatars.knock.test/default/{userId}.png");
+    private static Uri DefaultAvatar(Uri baseUri, string userId) => new(baseUri, $"avatars/{userId}/default");
 
     private static IReadOnlyDictionary<string, JsonElement> ToPayload(IReadOnlyDictionary<string, object?> values) =>
         values.ToDictionary(entry => entry.Key, entry => JsonSerializer.SerializeToElement(entry.Value, ContractJson.Options), StringComparer.Ordinal);

@@ -73,6 +73,12 @@ public static class WindowsAppComposition
 
     private static bool IsPackaged()
     {
+        // WinRT is only there on Windows; elsewhere even a failed activation leaves a finalizer that ends the process.
+        if (!OperatingSystem.IsWindows())
+        {
+            return false;
+        }
+
         try
         {
             return global::Windows.ApplicationModel.Package.Current.Id is not null;
@@ -85,6 +91,11 @@ public static class WindowsAppComposition
 
     private static void CopyToClipboard(string text)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            throw new PlatformNotSupportedException("The Windows clipboard is not available on this platform.");
+        }
+
         var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage
         {
             RequestedOperation = global::Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy
