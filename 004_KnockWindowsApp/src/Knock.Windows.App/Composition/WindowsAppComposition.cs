@@ -89,7 +89,7 @@ public static class WindowsAppComposition
         }
     }
 
-    private static void CopyToClipboard(string text)
+    internal static void CopyToClipboard(string text)
     {
         if (!OperatingSystem.IsWindows())
         {

@@ -332,13 +332,7 @@ public partial class App : Application
 
         try
         {
-            var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage
-            {
-                RequestedOperation = global::Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy
-            };
-            package.SetText(username);
-            global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-            global::Windows.ApplicationModel.DataTransfer.Clipboard.Flush();
+            WindowsAppComposition.CopyToClipboard(username);
         }
         catch
         {
