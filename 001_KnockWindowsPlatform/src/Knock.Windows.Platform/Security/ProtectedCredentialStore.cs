@@ -11,13 +11,11 @@ public sealed class ProtectedCredentialStore : ICredentialStore, IDisposable
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Knock.Windows.Credential");
     private readonly AtomicJsonFileStore<StoredCredential> _store;
-    private readonly string _path;
     private readonly bool _insecureStorage;
 
     public ProtectedCredentialStore(string path, bool insecureStorage)
     {
         _store = new AtomicJsonFileStore<StoredCredential>(path, new System.Text.Json.JsonSerializerOptions());
-        _path = path;
         _insecureStorage = insecureStorage;
     }
 
@@ -42,12 +40,7 @@ public sealed class ProtectedCredentialStore : ICredentialStore, IDisposable
             cancellationToken);
     }
 
-    public ValueTask ClearAsync(CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        File.Delete(_path);
-        return ValueTask.CompletedTask;
-    }
+    public ValueTask ClearAsync(CancellationToken cancellationToken = default) => _store.DeleteAsync(cancellationToken);
 
     public void Dispose() => _store.Dispose();
 

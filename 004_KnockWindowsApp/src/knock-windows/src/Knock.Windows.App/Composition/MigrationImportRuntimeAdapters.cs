@@ -116,11 +116,7 @@ internal sealed class SettingsStoreRuntimeAdapter(string path) : IGatewaySetting
     public ValueTask SaveAsync(PersistedGatewayState state, CancellationToken cancellationToken = default) =>
         _store.SaveAsync(state, cancellationToken);
 
-    public ValueTask ClearAsync(CancellationToken cancellationToken = default) {
-        cancellationToken.ThrowIfCancellationRequested();
-        File.Delete(path);
-        return ValueTask.CompletedTask;
-    }
+    public ValueTask ClearAsync(CancellationToken cancellationToken = default) => _store.DeleteAsync(cancellationToken);
 
     public void Dispose() => _store.Dispose();
 }
