@@ -76,6 +76,9 @@ public sealed class AppRuntimeTests : IAsyncLifetime
         var invitation = await InvitationAsync(runtime, room.Invitation.Id);
         Assert.Equal("Review the release plan", invitation!.Goal);
         Assert.Equal("host", invitation.InviterDisplayName);
+        var settings = Path.Combine(_host.DataFolder, "settings.json");
+        await Eventually.WaitAsync(async () => JsonNode.Parse(await File.ReadAllTextAsync(settings))!["settings"]!["lastCursor"]!.GetValue<long>(),
+            cursor => cursor >= room.Invitation.GlobalCursor);
     }
 
     [Fact]
@@ -180,6 +183,7 @@ public sealed class AppRuntimeTests : IAsyncLifetime
         Assert.Equal(OperatingSystem.IsWindows(), runtime.CurrentGateway.LaunchAtLogin);
 
         Assert.True((await runtime.RepairAsync()).Succeeded);
+        Assert.True(File.Exists(Path.Combine(_host.DataFolder, "credential.json")));
         Assert.True((await runtime.DisconnectAsync()).Succeeded);
         Assert.Equal((SetupStage.NeedsSignIn, false), (runtime.CurrentGateway.SetupStage, runtime.CurrentGateway.KnockCloudReachable));
         Assert.False(File.Exists(Path.Combine(_host.DataFolder, "credential.json")));

@@ -38,26 +38,12 @@ public sealed class GatewayRuntimeTests : IAsyncLifetime
 
     private sealed class Mcp : IMcpRuntime
     {
-        public McpRuntimeConnection? Connection { get; private set; }
-        public ConcurrentQueue<RoomEvent> Consumed { get; } = new();
+        public ValueTask<McpRuntimeState> EnsureReadyAsync(McpRuntimeConnection connection, CancellationToken cancellationToken = default) =>
+            ValueTask.FromResult(new McpRuntimeState(true, true));
 
-        public ValueTask<McpRuntimeState> EnsureReadyAsync(McpRuntimeConnection connection, CancellationToken cancellationToken = default)
-        {
-            Connection = connection;
-            return ValueTask.FromResult(new McpRuntimeState(true, true));
-        }
+        public ValueTask ConsumeRemoteEventsAsync(IReadOnlyList<RoomEvent> events, CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
 
-        public ValueTask ConsumeRemoteEventsAsync(IReadOnlyList<RoomEvent> events, CancellationToken cancellationToken = default)
-        {
-            foreach (var roomEvent in events) Consumed.Enqueue(roomEvent);
-            return ValueTask.CompletedTask;
-        }
-
-        public ValueTask StopAsync(CancellationToken cancellationToken = default)
-        {
-            Connection = null;
-            return ValueTask.CompletedTask;
-        }
+        public ValueTask StopAsync(CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
     }
 
     private sealed class Stores : IGatewaySettingsStore, IGatewayCredentialStore, ILaunchAtLoginRuntime, IJoinActivationRuntime, IProfileImageRuntime
@@ -131,46 +117,6 @@ public sealed class GatewayRuntimeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task JoinLinkThenSignInRegistersTheDeviceAndFindsThePendingInvitation()
-    {
-        var room = await JoinAsync();
-
-        var snapshot = await _runtime.ObserveSnapshotsAsync().FirstAsync();
-        Assert.Equal("ada@example.com", snapshot.Settings.User!.Identifier);
-        Assert.Null(snapshot.JoinPrefill);
-        Assert.NotNull(_stores.Token);
-        Assert.Equal(snapshot.Settings.DeviceId, _mcp.Connection!.DeviceId);
-        Assert.Equal(room.Invitation.Id, (await NextInvitationAsync(room.RoomId)).EventId);
-    }
-
-    [Fact]
-    public async Task ARemoteInvitationBecomesPendingAndReachesTheGateway()
-    {
-        await JoinAsync();
-        var second = await _cloud.InviteAsync("ada@example.com", "Draft the migration guide");
-
-        var invitation = await NextInvitationAsync(second.RoomId);
-        Assert.Equal("Draft the migration guide", invitation.Goal);
-        await Eventually.WaitAsync(() => Task.FromResult(_mcp.Consumed.Any(e => e.Id == second.Invitation.Id)), done => done);
-        await Eventually.WaitAsync(() => Task.FromResult(_stores.State!.Settings.LastCursor), cursor => cursor >= second.Invitation.GlobalCursor);
-    }
-
-    [Fact]
-    public async Task AcceptAndDeclineReachTheRoom()
-    {
-        var first = await JoinAsync();
-        var second = await _cloud.InviteAsync("ada@example.com", "Second request");
-
-        var accepted = await _runtime.RespondAsync(await NextInvitationAsync(first.RoomId), new InvitationDecisionInput(InvitationDecision.Accept, "On it"));
-        var declined = await _runtime.RespondAsync(await NextInvitationAsync(second.RoomId), new InvitationDecisionInput(InvitationDecision.Decline, "Busy"));
-
-        Assert.Equal("thread-1", accepted.Task!.ThreadId);
-        Assert.Equal("participant.declined", declined.Event!.Type);
-        Assert.All((await _cloud.RoomAsync(first.RoomId)).Participants.Where(p => p.Side == "guest"), p => Assert.Equal("joined", p.MembershipStatus));
-        Assert.Equal("declined", (await _cloud.RoomAsync(second.RoomId)).Room.Status);
-    }
-
-    [Fact]
     public async Task AFailedLaunchIsRecoveredInTheBackground()
     {
         var room = await JoinAsync();
@@ -183,32 +129,5 @@ public sealed class GatewayRuntimeTests : IAsyncLifetime
         _codex.LaunchFailure = null;
         var recovered = await Eventually.WaitAsync(() => _outbox.GetAsync(room.Invitation.Id).AsTask(), item => item?.Task is not null);
         Assert.StartsWith("thread-", recovered!.Task!.ThreadId);
-    }
-
-    [Fact]
-    public async Task SettingsChangeTheAccountThenDisconnectAndResetForgetTheDevice()
-    {
-        await JoinAsync();
-
-        var renamed = await _runtime.ExecuteAsync(new UpdateUsernameCommand(" ada_l "));
-        Assert.Equal("ada_l", renamed.Settings.User!.Username);
-        var uploaded = await _runtime.ExecuteAsync(new UploadAvatarCommand(new byte[] { 1, 2, 3 }, "image/png"));
-        Assert.Equal(new byte[] { 1, 2, 3 }, await _cloud.Http.GetByteArrayAsync(uploaded.Settings.User!.AvatarUrl));
-        var reset = await _runtime.ExecuteAsync(new ResetAvatarCommand());
-        Assert.NotEqual(uploaded.Settings.User.AvatarUrl, reset.Settings.User!.AvatarUrl);
-        Assert.True((await _runtime.ExecuteAsync(new SetLaunchAtLoginCommand(true))).Settings.LaunchAtLogin);
-
-        var token = _stores.Token;
-        var disconnected = await _runtime.ExecuteAsync(new DisconnectDeviceCommand());
-        Assert.False(disconnected.Configured);
-        Assert.Null(disconnected.Settings.User);
-        Assert.Null(_stores.Token);
-        Assert.Null(_mcp.Connection);
-        var revoked = new KnockApiClient(new HttpClient(), _cloud.BaseUri, token);
-        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<KnockApiException>(() => revoked.GetCurrentDeviceAsync().AsTask())).StatusCode);
-
-        var afterReset = await _runtime.ExecuteAsync(new ResetConfigurationCommand());
-        Assert.Null(_stores.State);
-        Assert.False(afterReset.Settings.LaunchAtLogin);
     }
 }
