@@ -124,6 +124,7 @@ public sealed class CodexDesktopServer : IAsyncDisposable
         finally
         {
             await DisconnectAsync(client);
+            await client.Pipe.DisposeAsync();
         }
     }
 

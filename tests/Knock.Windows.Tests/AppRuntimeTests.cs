@@ -114,24 +114,30 @@ public sealed class AppRuntimeTests : IAsyncLifetime
     public async Task AnAcceptedTaskThatCouldNotOpenIsRetriedFromTheWindow()
     {
         var (runtime, room) = await JoinAsync();
-        var auth = Path.Combine(_host.CodexHome, "auth.json");
-        var signedIn = await File.ReadAllTextAsync(auth);
-        File.Delete(auth);
         var viewModel = new InvitationViewModel(runtime);
         viewModel.Load((await InvitationAsync(runtime, room.Invitation.Id))!);
+        await _host.StopDesktopAsync();
 
         await viewModel.AcceptAsync();
         Assert.Equal(InvitationVisualState.AcceptedTaskNeedsRetry, viewModel.State);
         await viewModel.RetryAcceptedTaskAsync();
         Assert.Equal(InvitationVisualState.AcceptedTaskNeedsRetry, viewModel.State);
-        Assert.Contains("signed-in ChatGPT account", viewModel.ErrorMessage);
+        Assert.Contains("did not open task", viewModel.ErrorMessage);
 
-        await File.WriteAllTextAsync(auth, signedIn);
+        _host.StartDesktop();
         var closed = false;
         viewModel.CloseRequested += (_, _) => closed = true;
         await viewModel.RetryAcceptedTaskAsync();
         Assert.True(closed, viewModel.ErrorMessage);
         Assert.Single(DesktopThread()["turns"]!.AsArray());
+
+        File.Delete(Path.Combine(_host.CodexHome, "auth.json"));
+        var second = await _host.Cloud.InviteAsync("ada@example.com", "Write the changelog");
+        viewModel.Load((await InvitationAsync(runtime, second.Invitation.Id))!);
+        await viewModel.AcceptAsync();
+        await viewModel.RetryAcceptedTaskAsync();
+        Assert.Equal(InvitationVisualState.AcceptedTaskNeedsRetry, viewModel.State);
+        Assert.Contains("signed-in ChatGPT account", viewModel.ErrorMessage);
     }
 
     [Fact]

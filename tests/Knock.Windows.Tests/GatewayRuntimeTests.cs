@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Knock.Stubs.KnockCloud;
+using Knock.Windows.App.Composition;
 using Knock.Windows.Contracts;
 using Knock.Windows.Core;
 using Knock.Windows.Infrastructure.Api;
@@ -120,12 +121,13 @@ public sealed class GatewayRuntimeTests : IAsyncLifetime
     public async Task AFailedLaunchIsRecoveredInTheBackground()
     {
         var room = await JoinAsync();
-        _codex.LaunchFailure = new InvalidOperationException("Codex Desktop is closed.");
+        // What the Codex Desktop client throws when Codex Desktop is not running to open the task.
+        _codex.LaunchFailure = new CodexDesktopIpcException("Codex Desktop did not open task thread-1 in time.", "owner-timeout");
         var result = await _runtime.RespondAsync(await NextInvitationAsync(room.RoomId), new InvitationDecisionInput(InvitationDecision.Accept));
-        Assert.Equal("Codex Desktop is closed.", result.LaunchError);
+        Assert.Equal(_codex.LaunchFailure.Message, result.LaunchError);
 
         var republished = await NextInvitationAsync(room.RoomId);
-        Assert.Equal("Codex Desktop is closed.", republished.TaskRecoveryError);
+        Assert.Equal(_codex.LaunchFailure.Message, republished.TaskRecoveryError);
         _codex.LaunchFailure = null;
         var recovered = await Eventually.WaitAsync(() => _outbox.GetAsync(room.Invitation.Id).AsTask(), item => item?.Task is not null);
         Assert.StartsWith("thread-", recovered!.Task!.ThreadId);

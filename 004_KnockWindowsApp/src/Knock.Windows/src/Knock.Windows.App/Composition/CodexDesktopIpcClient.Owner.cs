@@ -14,21 +14,27 @@ internal sealed partial class CodexDesktopIpcClient
         }
 
         var deadline = CreateDeadline(OwnerTimeout);
-        while (true)
+        using var ownerCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        ownerCancellation.CancelAfter(Remaining(deadline));
+        try
         {
-            var connection = await EnsureConnectedAsync(deadline, cancellationToken).ConfigureAwait(false);
-            if (TryGetOwner(threadId, connection, out var owner))
+            while (!IsExpired(deadline))
             {
-                return owner;
-            }
+                var connection = await EnsureConnectedAsync(deadline, ownerCancellation.Token).ConfigureAwait(false);
+                if (TryGetOwner(threadId, connection, out var owner))
+                {
+                    return owner;
+                }
 
-            await SendFollowingAsync(connection, threadId, true, null, cancellationToken).ConfigureAwait(false);
-            if (IsExpired(deadline))
-            {
-                throw new CodexDesktopIpcException($"Codex Desktop did not open task {threadId} in time.", "owner-timeout");
+                await SendFollowingAsync(connection, threadId, true, null, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(OwnerProbeInterval, cancellationToken).ConfigureAwait(false);
             }
-
-            await Task.Delay(OwnerProbeInterval, cancellationToken).ConfigureAwait(false);
         }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            // Only this wait's own deadline cancels here when the caller's token does not: that is a timeout, not a cancellation.
+        }
+
+        throw new CodexDesktopIpcException($"Codex Desktop did not open task {threadId} in time.", "owner-timeout");
     }
 }
