@@ -14,7 +14,7 @@ public sealed class AppHostCollection
 /// </summary>
 internal sealed class AppHost : IAsyncDisposable
 {
-    private static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
     private readonly Dictionary<string, string?> _saved = [];
 
     private AppHost(KnockCloudHost cloud, string directory)

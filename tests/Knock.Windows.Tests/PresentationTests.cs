@@ -1,5 +1,8 @@
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Knock.Windows.App.Presentation;
 using Knock.Windows.App.Runtime;
+using Knock.Windows.App.ViewModels;
 using Knock.Windows.Contracts;
 
 namespace Knock.Windows.Tests;
@@ -48,5 +51,27 @@ public sealed class PresentationTests
 
         Assert.Equal(new App.Presentation.InvitationPresentation("invite-1", "Grace", "grace@example.com", "Review the release plan", "Review the plan", "https://cdn.example/g.png", "Codex Desktop is closed."), presented);
         Assert.Null(GatewayWindowsAppRuntime.Present(invitation with { Summary = invitation.Goal }).RequestNote);
+    }
+
+    /// <summary>WinUI does not run here: every {Binding} path of a window must name public properties of its DataContext.</summary>
+    [Theory]
+    [InlineData("004_KnockWindowsApp/src/windows/Knock.Windows.App/Views/InvitationWindow.xaml", typeof(InvitationViewModel))]
+    [InlineData("004_KnockWindowsApp/src/Knock.Windows.App/Views/SettingsWindow.xaml", typeof(SettingsViewModel))]
+    public void EveryWindowBindingNamesAPropertyOfItsViewModel(string xaml, Type viewModel)
+    {
+        var paths = XDocument.Load(Path.Combine(AppHost.Root, xaml)).Descendants().Attributes()
+            .Select(attribute => Regex.Match(attribute.Value, @"^\{Binding\s+(?:Path=)?([\w.]+)"))
+            .Where(match => match.Success).Select(match => match.Groups[1].Value).ToList();
+        Assert.NotEmpty(paths);
+        foreach (var path in paths)
+        {
+            var type = viewModel;
+            foreach (var segment in path.Split('.'))
+            {
+                var property = type.GetProperty(segment);
+                Assert.True(property is not null, $"{path}: {type.Name} has no public property {segment}");
+                type = property.PropertyType;
+            }
+        }
     }
 }
