@@ -1,9 +1,11 @@
 using System.Text;
 using System.Text.Json;
+using Knock.Stubs.CodexDesktop;
 using Knock.Windows.Platform.Codex;
 
 namespace Knock.Windows.Tests;
 
+[Collection(AppHostCollection.Name)]
 public sealed class CodexPipeFramingTests
 {
     private static byte[] Frame(string json)
@@ -42,5 +44,26 @@ public sealed class CodexPipeFramingTests
         using var document = JsonDocument.Parse("""{"method":"x"}""");
         Assert.Throws<CodexPipeFrameException>(() => CodexPipeFrameCodec.Encode(document.RootElement));
         Assert.Equal(Encoding.UTF8.GetBytes("""{"type":"x"}""").Length, BitConverter.ToInt32(Frame("""{"type":"x"}"""), 0));
+    }
+
+    [Fact]
+    public async Task AMessageKeptAfterReadingStopsStaysUsable()
+    {
+        await using var desktop = CodexDesktopServer.Start();
+        await using var transport = new CodexNamedPipeTransport();
+        await transport.ConnectAsync();
+        using var request = JsonDocument.Parse("""{"type":"request","requestId":"1","method":"initialize","params":{}}""");
+        await transport.SendAsync(request.RootElement);
+        JsonDocument? kept = null;
+        await foreach (var message in transport.ReadAllAsync())
+        {
+            kept = message;
+            break;
+        }
+
+        using (kept)
+        {
+            Assert.Equal("response", kept!.RootElement.GetProperty("type").GetString());
+        }
     }
 }

@@ -155,9 +155,9 @@ public sealed class CodexNamedPipeTransport : IAsyncDisposable
                 var yielded = 0;
                 try
                 {
-                    for (; yielded < messages.Count; yielded++)
+                    while (yielded < messages.Count)
                     {
-                        yield return messages[yielded];
+                        yield return messages[yielded++];
                     }
                 }
                 finally
