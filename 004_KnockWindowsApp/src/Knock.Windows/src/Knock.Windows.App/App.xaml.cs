@@ -111,9 +111,9 @@ public partial class App : Application
         var invitation = Runtime.CurrentInvitation;
         if ((_showSettingsAtLaunch || _forceOnboarding) || handledByRuntime)
         {
+            ShowSettings();
             _showSettingsAtLaunch = false;
             _forceOnboarding = false;
-            ShowSettings();
             return;
         }
 
