@@ -1,6 +1,10 @@
+using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Knock.Stubs.CodexDesktop;
+using Knock.Windows.App.Composition;
+using Knock.Windows.Contracts;
 using Knock.Windows.Platform.Codex;
 
 namespace Knock.Windows.Tests;
@@ -65,5 +69,26 @@ public sealed class CodexPipeFramingTests
         {
             Assert.Equal("response", kept!.RootElement.GetProperty("type").GetString());
         }
+    }
+
+    [Fact]
+    public async Task AReplyThatCannotBeWrittenEndsTheConnectionInsteadOfHanging()
+    {
+        await using var desktop = new NamedPipeServerStream(CodexDesktopServer.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var serving = Task.Run(async () =>
+        {
+            await desktop.WaitForConnectionAsync();
+            var prefix = new byte[4];
+            await desktop.ReadExactlyAsync(prefix);
+            await desktop.ReadExactlyAsync(new byte[CodexIpcFrameCodec.ReadPayloadLength(prefix)]);
+            // Codex Desktop stops reading, then asks who can handle a client: the reply cannot be written.
+            new Socket(new SafeSocketHandle(desktop.SafePipeHandle.DangerousGetHandle(), ownsHandle: false)).Shutdown(SocketShutdown.Receive);
+            await desktop.WriteAsync(CodexIpcFrameCodec.EncodeJson("""{"type":"client-discovery-request","requestId":"d1"}"""));
+        });
+
+        await using var client = new CodexDesktopIpcClient();
+        var turn = client.StartTurnAsync(new VisibleTurnRequest("thread-1", Path.GetTempPath(), "Hello", "room-1", "delivery-1"));
+        await Assert.ThrowsAsync<IOException>(() => turn.WaitAsync(TimeSpan.FromSeconds(10)));
+        await serving;
     }
 }

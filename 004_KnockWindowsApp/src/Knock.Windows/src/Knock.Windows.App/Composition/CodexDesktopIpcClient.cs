@@ -20,6 +20,7 @@ internal sealed partial class CodexDesktopIpcClient : IAsyncDisposable
     private readonly ConcurrentDictionary<string, SnapshotLease> _snapshots = new(StringComparer.Ordinal);
     private readonly HashSet<string> _followedThreads = new(StringComparer.Ordinal);
     private readonly object _followGate = new();
+    private readonly AsyncLocal<ConnectionGeneration?> _readingConnection = new();
     private ConnectionGeneration? _connection;
     private long _nextGeneration;
     private bool _disposed;
@@ -377,6 +378,7 @@ internal sealed partial class CodexDesktopIpcClient : IAsyncDisposable
     private async Task ReadLoopAsync(ConnectionGeneration connection)
     {
         Exception? failure = null;
+        _readingConnection.Value = connection;
         try
         {
             await foreach (var document in connection.Transport.ReadAllAsync(connection.Cancellation.Token)
@@ -614,7 +616,9 @@ internal sealed partial class CodexDesktopIpcClient : IAsyncDisposable
         }
         catch (Exception exception)
         {
-            await InvalidateConnectionAsync(connection, exception).ConfigureAwait(false);
+            // A reply sent by the read loop must not wait for that same loop to end.
+            await InvalidateConnectionAsync(connection, exception, readerOrigin: _readingConnection.Value == connection)
+                .ConfigureAwait(false);
             throw;
         }
     }
