@@ -26,8 +26,8 @@ internal sealed partial class CodexDesktopIpcClient
                     return owner;
                 }
 
-                await SendFollowingAsync(connection, threadId, true, null, cancellationToken).ConfigureAwait(false);
-                await Task.Delay(OwnerProbeInterval, cancellationToken).ConfigureAwait(false);
+                await SendFollowingAsync(connection, threadId, true, null, ownerCancellation.Token).ConfigureAwait(false);
+                await Task.Delay(OwnerProbeInterval, ownerCancellation.Token).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
