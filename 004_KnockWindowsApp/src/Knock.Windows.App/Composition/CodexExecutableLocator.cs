@@ -67,10 +67,9 @@ internal static class CodexProcessStartInfo
         if (extension.Equals(".cmd", StringComparison.OrdinalIgnoreCase) || extension.Equals(".bat", StringComparison.OrdinalIgnoreCase))
         {
             info.FileName = Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe";
-            foreach (var argument in new[] { "/d", "/s", "/c", executable })
-            {
-                info.ArgumentList.Add(argument);
-            }
+            // With /s the interpreter strips only the outer pair of quotes, so each quoted path inside keeps its own.
+            info.Arguments = $"/d /s /c \"{string.Join(' ', arguments.Prepend(executable).Select(argument => $"\"{argument}\""))}\"";
+            return;
         }
         else
         {
