@@ -28,6 +28,12 @@ internal sealed class BroadcastHub<T>(Func<T> current)
 
         try
         {
+            if (Volatile.Read(ref _completed) != 0)
+            {
+                // Complete ran between the check above and the add, so it may not have completed this channel.
+                yield break;
+            }
+
             channel.Writer.TryWrite(new BroadcastValue<T>(_current()));
             await foreach (var value in channel.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
             {
