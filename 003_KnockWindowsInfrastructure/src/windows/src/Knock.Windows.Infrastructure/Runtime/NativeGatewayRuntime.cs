@@ -337,8 +337,9 @@ public sealed class NativeGatewayRuntime : IGatewayRuntime, IAsyncDisposable
 
         _pump = new PollingEventPump(api, Settings.LastCursor, ConsumeAsync, PersistCursorAsync, ReportConnection, _pumpOptions, _wakeup, _timeProvider);
         _pump.Start();
-        _recovery = new CancellationTokenSource();
-        _recoveryLoop = Task.Run(() => RecoverAcceptedTasksAsync(_coordinator, _recovery.Token));
+        var coordinator = _coordinator;
+        var recovery = _recovery = new CancellationTokenSource();
+        _recoveryLoop = Task.Run(() => RecoverAcceptedTasksAsync(coordinator, recovery.Token));
     }
 
     private async Task SignInAsync(CancellationToken cancellationToken)
