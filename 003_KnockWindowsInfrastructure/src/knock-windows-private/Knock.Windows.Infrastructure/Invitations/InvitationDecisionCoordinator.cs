@@ -73,7 +73,15 @@ public sealed class InvitationDecisionCoordinator
                 TaskScheduler.Default);
         }
 
-        return await operation.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await operation.WaitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (!ReferenceEquals(owner, candidate) && !cancellationToken.IsCancellationRequested)
+        {
+            // The caller that started the shared response cancelled it; this caller did not, so it responds on its own.
+            return await RespondAsync(invitation, input, cancellationToken).ConfigureAwait(false);
+        }
     }
 
     /// <summary>
