@@ -116,8 +116,18 @@ public sealed class InvitationDecisionCoordinator
                 continue;
             }
 
-            var result = await RespondAsync(queued.Invitation, queued.Input, cancellationToken)
-                .ConfigureAwait(false);
+            InvitationDecisionResult result;
+            try
+            {
+                result = await RespondAsync(queued.Invitation, queued.Input, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                // The outbox keeps this accepted task for the next recovery; the others are still recovered.
+                continue;
+            }
+
             yield return new AcceptedTaskRecoveryResult(queued.Invitation, result);
         }
     }
