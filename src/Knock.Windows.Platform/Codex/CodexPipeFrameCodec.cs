@@ -9,8 +9,8 @@ namespace Knock.Windows.Platform.Codex;
 /// </summary>
 public static class CodexPipeFrameCodec
 {
-    public const int MaximumPayloadBytes = 256 * 1024 * 1024;
-    public const int HeaderBytes = 4;
+    public const int MaximumPayloadBytes = CodexIpcFrameCodec.DefaultMaximumPayloadBytes;
+    public const int HeaderBytes = CodexIpcFrameCodec.LengthPrefixBytes;
 
     private static readonly UTF8Encoding StrictUtf8 = new(
         encoderShouldEmitUTF8Identifier: false,
@@ -78,9 +78,9 @@ public sealed class CodexPipeFrameDecoder
     /// Appends a transport chunk and returns complete messages. Ownership of every
     /// returned document is transferred to the caller.
     /// </summary>
-    public IReadOnlyList<System.Text.Json.JsonDocument> Append(ReadOnlySpan<byte> bytes)
+    public IReadOnlyList<JsonDocument> Append(ReadOnlySpan<byte> bytes)
     {
-        var messages = new List<System.Text.Json.JsonDocument>();
+        var messages = new List<JsonDocument>();
 
         try
         {
@@ -121,7 +121,7 @@ public sealed class CodexPipeFrameDecoder
         _count = 0;
     }
 
-    private void DrainCompleteFrames(List<System.Text.Json.JsonDocument> messages)
+    private void DrainCompleteFrames(List<JsonDocument> messages)
     {
         var offset = 0;
         while (_count - offset >= CodexPipeFrameCodec.HeaderBytes)
