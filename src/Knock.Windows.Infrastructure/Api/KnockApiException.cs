@@ -33,7 +33,7 @@ public class KnockApiException : Exception
         || Code is "request_timeout" or "transport_error";
 }
 
-public sealed partial class KnockApiTimeoutException : KnockApiException
+public sealed class KnockApiTimeoutException : KnockApiException
 {
     public KnockApiTimeoutException(TimeSpan timeout, Exception? innerException = null)
         : base("The Knock API request timed out.", "request_timeout", innerException: innerException)
