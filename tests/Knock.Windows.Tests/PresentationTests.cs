@@ -55,8 +55,8 @@ public sealed class PresentationTests
 
     /// <summary>WinUI does not run here: every {Binding} path of a window must name public properties of its DataContext.</summary>
     [Theory]
-    [InlineData("004_KnockWindowsApp/src/windows/Knock.Windows.App/Views/InvitationWindow.xaml", typeof(InvitationViewModel))]
-    [InlineData("004_KnockWindowsApp/src/Knock.Windows.App/Views/SettingsWindow.xaml", typeof(SettingsViewModel))]
+    [InlineData("src/Knock.Windows.App/Views/InvitationWindow.xaml", typeof(InvitationViewModel))]
+    [InlineData("src/Knock.Windows.App/Views/SettingsWindow.xaml", typeof(SettingsViewModel))]
     public void EveryWindowBindingNamesAPropertyOfItsViewModel(string xaml, Type viewModel)
     {
         var paths = XDocument.Load(Path.Combine(AppHost.Root, xaml)).Descendants().Attributes()
