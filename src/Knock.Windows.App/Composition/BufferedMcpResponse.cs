@@ -1,6 +1,3 @@
-using System.IO.Pipelines;
-using Microsoft.AspNetCore.Http;
-
 namespace Knock.Windows.App.Composition;
 
 internal sealed record BufferedMcpResponse(

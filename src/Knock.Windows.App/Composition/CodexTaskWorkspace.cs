@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Knock.Windows.App.Composition;
 
 internal sealed record CodexTaskWorkspace(
