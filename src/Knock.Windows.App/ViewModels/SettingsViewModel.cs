@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Knock.Windows.App.Composition;
 using Knock.Windows.App.Presentation;
 using Knock.Windows.App.Runtime;
 using Microsoft.UI.Xaml;
@@ -160,7 +161,7 @@ public sealed class SettingsViewModel : ObservableObject
         ? AccountName
         : Gateway.KnockIdentifier.Trim();
 
-    public string LocalGatewayDetail => Gateway.LoopbackGatewayReady ? "127.0.0.1:47771" : "Unavailable";
+    public string LocalGatewayDetail => Gateway.LoopbackGatewayReady ? LocalMcpProxy.Endpoint.Authority : "Unavailable";
 
     public string SetupEyebrow => "ONE-TIME SETUP";
 
