@@ -1,5 +1,8 @@
 using Knock.Windows.App.Presentation;
 using Knock.Windows.App.Runtime;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace Knock.Windows.App.ViewModels;
 
@@ -13,7 +16,7 @@ public sealed class InvitationViewModel : ObservableObject
     private string _note;
     private string? _errorMessage;
     private bool _ownsResolutionOutcome;
-    private Microsoft.UI.Xaml.Media.ImageSource? _avatarImageSource;
+    private ImageSource? _avatarImageSource;
 
     public InvitationViewModel(IWindowsAppRuntime runtime)
     {
@@ -93,45 +96,45 @@ public sealed class InvitationViewModel : ObservableObject
     public string InviterRelationship => "would like to hand you this task";
     public string Goal => Invitation?.Goal ?? string.Empty;
     public string? RequestNote => Invitation?.RequestNote;
-    public Microsoft.UI.Xaml.Visibility RequestNoteVisibility => string.IsNullOrWhiteSpace(RequestNote)
-        ? Microsoft.UI.Xaml.Visibility.Collapsed
-        : Microsoft.UI.Xaml.Visibility.Visible;
+    public Visibility RequestNoteVisibility => string.IsNullOrWhiteSpace(RequestNote)
+        ? Visibility.Collapsed
+        : Visibility.Visible;
     public string AvatarInitials => InitialsFor(Invitation?.InviterDisplayName);
-    public Microsoft.UI.Xaml.Media.ImageSource? AvatarImageSource => _avatarImageSource;
+    public ImageSource? AvatarImageSource => _avatarImageSource;
     public string AvatarAutomationName => $"{InviterDisplayName} avatar";
     public string InvitationAutomationName => Invitation is null
         ? "Knock request"
         : $"Knock request from {Invitation.InviterDisplayName}: {Invitation.Goal}";
-    public Microsoft.UI.Xaml.Visibility LoadingVisibility =>
-        State == InvitationVisualState.Loading ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility LoadingVisibility =>
+        State == InvitationVisualState.Loading ? Visibility.Visible : Visibility.Collapsed;
     public bool IsRunningRequest => State == InvitationVisualState.Submitting
         && _submittingDecision == InvitationDecision.Accept;
-    public Microsoft.UI.Xaml.Visibility StandardShellVisibility => IsRunningRequest
-        ? Microsoft.UI.Xaml.Visibility.Collapsed
-        : Microsoft.UI.Xaml.Visibility.Visible;
-    public Microsoft.UI.Xaml.Visibility RunningVisibility => IsRunningRequest
-        ? Microsoft.UI.Xaml.Visibility.Visible
-        : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility RequestVisibility => State switch
+    public Visibility StandardShellVisibility => IsRunningRequest
+        ? Visibility.Collapsed
+        : Visibility.Visible;
+    public Visibility RunningVisibility => IsRunningRequest
+        ? Visibility.Visible
+        : Visibility.Collapsed;
+    public Visibility RequestVisibility => State switch
     {
-        InvitationVisualState.Ready or InvitationVisualState.EditingNote => Microsoft.UI.Xaml.Visibility.Visible,
-        InvitationVisualState.Submitting when _submittingDecision == InvitationDecision.Decline => Microsoft.UI.Xaml.Visibility.Visible,
-        _ => Microsoft.UI.Xaml.Visibility.Collapsed
+        InvitationVisualState.Ready or InvitationVisualState.EditingNote => Visibility.Visible,
+        InvitationVisualState.Submitting when _submittingDecision == InvitationDecision.Decline => Visibility.Visible,
+        _ => Visibility.Collapsed
     };
-    public Microsoft.UI.Xaml.Visibility ActionsVisibility =>
-        State == InvitationVisualState.Ready ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility NoteComposerVisibility =>
-        State == InvitationVisualState.EditingNote ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility SubmittingVisibility =>
+    public Visibility ActionsVisibility =>
+        State == InvitationVisualState.Ready ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility NoteComposerVisibility =>
+        State == InvitationVisualState.EditingNote ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility SubmittingVisibility =>
         State == InvitationVisualState.Submitting && _submittingDecision == InvitationDecision.Decline
-            ? Microsoft.UI.Xaml.Visibility.Visible
-            : Microsoft.UI.Xaml.Visibility.Collapsed;
-    public Microsoft.UI.Xaml.Visibility ResultVisibility => State is InvitationVisualState.Accepted
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+    public Visibility ResultVisibility => State is InvitationVisualState.Accepted
         or InvitationVisualState.Declined
         or InvitationVisualState.AcceptedTaskNeedsRetry
         or InvitationVisualState.Unavailable
-        ? Microsoft.UI.Xaml.Visibility.Visible
-        : Microsoft.UI.Xaml.Visibility.Collapsed;
+        ? Visibility.Visible
+        : Visibility.Collapsed;
     public bool IsErrorOpen => !string.IsNullOrWhiteSpace(ErrorMessage);
     public bool IsDeclineNote => _noteDecision == InvitationDecision.Decline;
     public bool OwnsResolutionOutcome => _ownsResolutionOutcome;
@@ -177,9 +180,9 @@ public sealed class InvitationViewModel : ObservableObject
         _ => ErrorMessage ?? "It may have already been answered or expired."
     };
 
-    public Microsoft.UI.Xaml.Visibility RetryTaskVisibility => State == InvitationVisualState.AcceptedTaskNeedsRetry
-        ? Microsoft.UI.Xaml.Visibility.Visible
-        : Microsoft.UI.Xaml.Visibility.Collapsed;
+    public Visibility RetryTaskVisibility => State == InvitationVisualState.AcceptedTaskNeedsRetry
+        ? Visibility.Visible
+        : Visibility.Collapsed;
 
     public void Load(InvitationPresentation invitation)
     {
@@ -390,7 +393,7 @@ public sealed class InvitationViewModel : ObservableObject
     private static string? ChatGptFacingCopy(string? message)
         => message?.Replace("Codex", "ChatGPT", StringComparison.OrdinalIgnoreCase);
 
-    private static Microsoft.UI.Xaml.Media.ImageSource? CreateAvatarImageSource(string? rawUrl)
+    private static ImageSource? CreateAvatarImageSource(string? rawUrl)
     {
         if (!Uri.TryCreate(rawUrl, UriKind.Absolute, out var uri)
             || !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
@@ -398,6 +401,6 @@ public sealed class InvitationViewModel : ObservableObject
             return null;
         }
 
-        return new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(uri);
+        return new BitmapImage(uri);
     }
 }

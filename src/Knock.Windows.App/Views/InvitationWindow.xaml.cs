@@ -268,7 +268,7 @@ public sealed partial class InvitationWindow : Window
     private void CancelNoteButton_Click(object sender, RoutedEventArgs e)
         => ViewModel.CancelNote();
 
-    private async void NoteBox_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    private async void NoteBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
         if (e.Key == VirtualKey.Escape)
         {
@@ -301,7 +301,7 @@ public sealed partial class InvitationWindow : Window
         }
     }
 
-    private async void RootLayout_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
+    private async void RootLayout_KeyDown(object sender, KeyRoutedEventArgs e)
     {
         if (e.Key == VirtualKey.Escape)
         {
