@@ -16,24 +16,24 @@ public static class InvitationPreview
 {
     public const string DemoInvitationId = "demo-invitation";
     public const string InvitationIdPrefix = "preview-invitation-";
-    public const string TheoDisplayName = "Lucien Marchal";
-    public const string TheoGoal = "Peux-tu retrouver ma photo de profil sur cet ordinateur et me donner son emplacement ?";
+    public const string PreviewDisplayName = "Lucien Marchal";
+    public const string PreviewGoal = "Peux-tu retrouver ma photo de profil sur cet ordinateur et me donner son emplacement ?";
 
     /// <summary>
     /// Creates a local preview invitation with a fresh preview identifier.
     /// </summary>
-    public static InvitationPresentation CreateMacPreview() =>
+    public static InvitationPresentation CreatePreview() =>
         new(
             $"{InvitationIdPrefix}{Guid.NewGuid():D}",
-            TheoDisplayName,
+            PreviewDisplayName,
             string.Empty,
-            TheoGoal);
+            PreviewGoal);
 
     /// <summary>
     /// Replaces the demo source's externally addressed account, request and avatar with
     /// the local preview presentation. Real handles and invitations pass through unchanged.
     /// </summary>
-    public static InvitationPresentation UseMacPreviewWhenApplicable(InvitationPresentation invitation)
+    public static InvitationPresentation UsePreviewWhenApplicable(InvitationPresentation invitation)
     {
         ArgumentNullException.ThrowIfNull(invitation);
 
@@ -44,9 +44,9 @@ public static class InvitationPreview
 
         return invitation with
         {
-            InviterDisplayName = TheoDisplayName,
+            InviterDisplayName = PreviewDisplayName,
             InviterIdentifier = string.Empty,
-            Goal = TheoGoal,
+            Goal = PreviewGoal,
             RequestNote = null,
             AvatarUrl = null,
         };

@@ -8,7 +8,7 @@ public sealed class DesignTimeWindowsAppRuntime : IWindowsAppRuntime
     private readonly TimeSpan _runningPreviewDelay = TimeSpan.FromSeconds(4);
 
     public InvitationPresentation? CurrentInvitation { get; private set; } =
-        InvitationPreview.CreateMacPreview();
+        InvitationPreview.CreatePreview();
 
     public GatewayPresentation CurrentGateway { get; private set; } = ReadyGateway();
 
@@ -154,7 +154,7 @@ public sealed class DesignTimeWindowsAppRuntime : IWindowsAppRuntime
         InvitationReceived?.Invoke(this, new InvitationReceivedEventArgs(invitation));
     }
 
-    public void ReplayPreviewInvitation() => PresentInvitation(InvitationPreview.CreateMacPreview());
+    public void ReplayPreviewInvitation() => PresentInvitation(InvitationPreview.CreatePreview());
 
     private static GatewayPresentation ReadyGateway() => new(
         SetupStage: SetupStage.Ready,

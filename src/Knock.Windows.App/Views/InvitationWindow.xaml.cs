@@ -60,7 +60,7 @@ public sealed partial class InvitationWindow : Window
 
     public void Present(Presentation.InvitationPresentation invitation, bool activateWindow)
     {
-        invitation = Presentation.InvitationPreview.UseMacPreviewWhenApplicable(invitation);
+        invitation = Presentation.InvitationPreview.UsePreviewWhenApplicable(invitation);
         var preserveLocalResolution = _hasPresented
             && ViewModel.OwnsResolutionOutcome
             && string.Equals(ViewModel.Invitation?.Id, invitation.Id, StringComparison.Ordinal);
