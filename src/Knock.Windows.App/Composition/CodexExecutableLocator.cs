@@ -71,11 +71,8 @@ internal static class CodexProcessStartInfo
             info.Arguments = $"/d /s /c \"{string.Join(' ', arguments.Prepend(executable).Select(argument => $"\"{argument}\""))}\"";
             return;
         }
-        else
-        {
-            info.FileName = executable;
-        }
 
+        info.FileName = executable;
         foreach (var argument in arguments)
         {
             info.ArgumentList.Add(argument);
